@@ -226,7 +226,7 @@ public class OrdersController : Controller
                     if (string.IsNullOrEmpty(planName))
                         errorMsgList.Add("PlanName field should have value");
 
-                    if (!float.TryParse(reader.GetValue(planPriceIndex)?.ToString(), out float planPrice))
+                    if (!double.TryParse(reader.GetValue(planPriceIndex)?.ToString(), out double planPrice))
                         errorMsgList.Add("PlanPrice field should be number");
 
                     if (!System.DateTime.TryParse(reader.GetValue(dateTimeIndex)?.ToString(), out System.DateTime dateTime))

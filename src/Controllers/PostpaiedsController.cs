@@ -63,7 +63,7 @@ namespace ExcelTest.OT.Controllers
 
         }
 
-        private async void ProcessOrders(List<PostpaiedHistoryResult> ordersResults)
+        private async Task ProcessOrders(List<PostpaiedHistoryResult> ordersResults)
         {
             List<PostpaiedHistory> orders = ordersResults.Select(x => x.PostpaiedHistory).ToList();
             var json = JsonConvert.SerializeObject(orders);
