@@ -20,7 +20,7 @@ public sealed class AppFixture : IDisposable
     public HttpClient Client { get; }
     public string Root { get; }
     public string ServiceUrl { get; }
-    public Channel<(string Url, string? ApiKey, string Body)> Posts { get; } = Channel.CreateUnbounded<(string, string?, string)>();
+    private readonly Channel<(string Url, string? ApiKey, string Body)> _posts = Channel.CreateUnbounded<(string, string?, string)>();
 
     public AppFixture()
     {
@@ -53,7 +53,7 @@ public sealed class AppFixture : IDisposable
         {
             var context = await _listener.GetContextAsync();
             using var reader = new StreamReader(context.Request.InputStream);
-            Posts.Writer.TryWrite((context.Request.Url!.PathAndQuery, context.Request.Headers["api-key"], await reader.ReadToEndAsync()));
+            _posts.Writer.TryWrite((context.Request.Url!.PathAndQuery, context.Request.Headers["api-key"], await reader.ReadToEndAsync()));
             await context.Response.OutputStream.WriteAsync("[]"u8.ToArray());
             context.Response.Close();
         }
@@ -73,13 +73,13 @@ public sealed class AppFixture : IDisposable
     public async Task<(string Url, string? ApiKey, string Body)> NextPost()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        return await Posts.Reader.ReadAsync(timeout.Token);
+        return await _posts.Reader.ReadAsync(timeout.Token);
     }
 
     public async Task AssertNothingPosted()
     {
         await Task.Delay(1000);
-        Assert.False(Posts.Reader.TryRead(out _));
+        Assert.False(_posts.Reader.TryRead(out _));
     }
 
     public void Dispose()
