@@ -8,9 +8,9 @@ namespace ExcelTest.OT.Tests;
 public class UploadTests(AppFixture app)
 {
     [Theory]
-    [InlineData("/Orders", "orders-good.xlsx", "<td>ORD-2</td><td>0622222222</td>", "29.99", "HbbOrderHistory")]
-    [InlineData("/Postpaieds", "postpaieds-good.xlsx", "<td>ORD-2</td><td>0792222222</td>", "10.99", "PostpaidHistory")]
-    public async Task GoodSheetIsShownAndPostedToTheCommissionEngine(string page, string sheet, string secondRow, string firstPrice, string commissionType)
+    [InlineData("/Orders", "orders-good.xlsx", "<td>ORD-2</td><td>0622222222</td>", "29.99", "HbbOrderHistory", "BillAccountNo", "BAN-2")]
+    [InlineData("/Postpaieds", "postpaieds-good.xlsx", "<td>ORD-2</td><td>0792222222</td>", "10.99", "PostpaidHistory", "Msisdn", "0792222222")]
+    public async Task GoodSheetIsShownAndPostedToTheCommissionEngine(string page, string sheet, string secondRow, string firstPrice, string commissionType, string secondRowField, string secondRowValue)
     {
         var shown = await app.Upload(page, sheet);
 
@@ -22,8 +22,8 @@ public class UploadTests(AppFixture app)
         Assert.Equal("/Commmission/ProcessHistoryData?commissionType=" + commissionType, post.Url);
         Assert.Equal("test-key", post.ApiKey);
         var rows = JsonSerializer.Deserialize<List<Dictionary<string, string>>>(post.Body)!;
-        Assert.Equal(2, rows.Count);
-        Assert.Contains("ORD-2", rows[1].Values);
+        Assert.Equal(["ORD-1", "ORD-2"], rows.Select(x => x.Values.First()));
+        Assert.Equal(secondRowValue, rows[1][secondRowField]);
         Assert.Equal(firstPrice, rows[0]["PlanPrice"]);
     }
 
