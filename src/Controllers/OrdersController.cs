@@ -33,14 +33,14 @@ public class OrdersController : Controller
     }
 
     [HttpPost]
-    public IActionResult Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
+    public async Task<IActionResult> Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
     {
         List<OrderHistoryResult> result = new List<OrderHistoryResult>();
 
         try
         {
-            var uploadFileName = Path.GetFileName(file.FileName);
-            var spreadsheetPath = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", uploadFileName);
+            var uploadFileName = Guid.NewGuid() + Path.GetExtension(file.FileName);
+            var spreadsheetPath = Path.Combine(hostingEnvironment.ContentRootPath, "files", uploadFileName);
             #region
             var path = spreadsheetPath;
             using (FileStream fileStream = System.IO.File.Create(path))
@@ -50,22 +50,23 @@ public class OrdersController : Controller
             }
             #endregion
 
-            result = GetOrdersList(uploadFileName);
+            result = GetOrdersList(spreadsheetPath);
             List<OrderHistoryResult> ordersResWithErrorMsg = result.FindAll(x => !string.IsNullOrEmpty(x.Messages));
             if (ordersResWithErrorMsg.Any())
             {
                 return Index(result);
             }
-            ProcessOrders(result);
+            await ProcessOrders(result);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            result.Add(new OrderHistoryResult() { Messages = ex.Message, OrderHistory = new OrderHistory() });
         }
         return Index(result);
 
     }
 
-    private void ProcessOrders(List<OrderHistoryResult> ordersResults)
+    private async Task ProcessOrders(List<OrderHistoryResult> ordersResults)
     {
         List<OrderHistory> orders = ordersResults.Select(x => x.OrderHistory).ToList();
         var json = JsonConvert.SerializeObject(orders);
@@ -84,13 +85,13 @@ public class OrdersController : Controller
             throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
         }
         string par = "?commissionType=HbbOrderHistory";
-        var calc = RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
+        var calc = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
     }
     private List<OrderHistoryResult> GetOrdersList(string fName)
     {
         List<OrderHistory> ordersResult = new List<OrderHistory>();
         List<OrderHistoryResult> returnResult = new List<OrderHistoryResult>();
-        string spreadsheetPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "files", Path.GetFileName(fName));
+        string spreadsheetPath = fName;
         #region Read Excel
 
         var path = spreadsheetPath;

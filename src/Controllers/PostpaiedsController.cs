@@ -31,14 +31,14 @@ namespace ExcelTest.OT.Controllers
         }
 
         [HttpPost]
-        public IActionResult Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
+        public async Task<IActionResult> Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
         {
             List<PostpaiedHistoryResult> result = new List<PostpaiedHistoryResult>();
 
             try
             {
-                var uploadFileName = Path.GetFileName(file.FileName);
-                var spreadsheetPath = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", uploadFileName);
+                var uploadFileName = Guid.NewGuid() + Path.GetExtension(file.FileName);
+                var spreadsheetPath = Path.Combine(hostingEnvironment.ContentRootPath, "files", uploadFileName);
                 #region
                 var path = spreadsheetPath;
                 using (FileStream fileStream = System.IO.File.Create(path))
@@ -48,16 +48,17 @@ namespace ExcelTest.OT.Controllers
                 }
                 #endregion
 
-                result = GetOrdersList(uploadFileName);
+                result = GetOrdersList(spreadsheetPath);
                 List<PostpaiedHistoryResult> ordersResWithErrorMsg = result.FindAll(x => !string.IsNullOrEmpty(x.Messages));
                 if (ordersResWithErrorMsg.Any())
                 {
                     return Index(result);
                 }
-                ProcessOrders(result);
+                await ProcessOrders(result);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                result.Add(new PostpaiedHistoryResult() { Messages = ex.Message, PostpaiedHistory = new PostpaiedHistory() });
             }
             return Index(result);
 
@@ -88,7 +89,7 @@ namespace ExcelTest.OT.Controllers
         {
             List<PostpaiedHistory> ordersResult = new List<PostpaiedHistory>();
             List<PostpaiedHistoryResult> returnResult = new List<PostpaiedHistoryResult>();
-            string spreadsheetPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "files", Path.GetFileName(fName));
+            string spreadsheetPath = fName;
             #region Read Excel
 
             var path = spreadsheetPath;

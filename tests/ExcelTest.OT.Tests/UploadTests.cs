@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using Xunit;
 
@@ -18,6 +19,7 @@ public class UploadTests(AppFixture app)
         Assert.Contains(secondRow, shown);
         Assert.Contains($"<td>{firstPrice}</td>", shown);
         Assert.DoesNotContain("should", shown);
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync("/files/upload.xlsx")).StatusCode);
         var post = await app.NextPost();
         Assert.Equal("/Commmission/ProcessHistoryData?commissionType=" + commissionType, post.Url);
         Assert.Equal("test-key", post.ApiKey);
@@ -58,15 +60,20 @@ public class UploadTests(AppFixture app)
         Assert.EndsWith("commissionType=" + commissionType, (await app.NextPost()).Url);
     }
 
-    [Fact]
-    public async Task GoodPostpaidUploadWithNoCommissionServiceLeavesTheProgramAnswering()
+    [Theory]
+    [InlineData("/Orders", "orders-good.xlsx")]
+    [InlineData("/Postpaieds", "postpaieds-good.xlsx")]
+    public async Task GoodUploadWithNoCommissionServiceShowsTheFailureAndTheProgramAnswers(string page, string sheet)
     {
-        Environment.SetEnvironmentVariable("BackendAPIs_ServiceHost_URL", $"http://127.0.0.1:{AppFixture.FreePort()}/");
+        var unreached = $"127.0.0.1:{AppFixture.FreePort()}";
+        Environment.SetEnvironmentVariable("BackendAPIs_ServiceHost_URL", $"http://{unreached}/");
         try
         {
-            Assert.Contains("<td>ORD-1</td>", await app.Upload("/Postpaieds", "postpaieds-good.xlsx"));
+            var shown = await app.Upload(page, sheet);
+            Assert.Contains("<td>ORD-1</td>", shown);
+            Assert.Contains(unreached, shown);
             await Task.Delay(1000);
-            Assert.Contains("<h1>Postpaid history</h1>", await app.Client.GetStringAsync("/Postpaieds"));
+            Assert.Contains("<h1>", await app.Client.GetStringAsync(page));
         }
         finally
         {
