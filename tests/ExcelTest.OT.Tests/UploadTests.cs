@@ -61,9 +61,9 @@ public class UploadTests(AppFixture app)
     }
 
     [Theory]
-    [InlineData("/Orders", "orders-good.xlsx")]
-    [InlineData("/Postpaieds", "postpaieds-good.xlsx")]
-    public async Task GoodUploadWithNoCommissionServiceShowsTheFailureAndTheProgramAnswers(string page, string sheet)
+    [InlineData("/Orders", "orders-good.xlsx", "HBB order history")]
+    [InlineData("/Postpaieds", "postpaieds-good.xlsx", "Postpaid history")]
+    public async Task GoodUploadWithNoCommissionServiceShowsTheFailureAndTheProgramAnswers(string page, string sheet, string heading)
     {
         var unreached = $"127.0.0.1:{AppFixture.FreePort()}";
         Environment.SetEnvironmentVariable("BackendAPIs_ServiceHost_URL", $"http://{unreached}/");
@@ -72,8 +72,7 @@ public class UploadTests(AppFixture app)
             var shown = await app.Upload(page, sheet);
             Assert.Contains("<td>ORD-1</td>", shown);
             Assert.Contains(unreached, shown);
-            await Task.Delay(1000);
-            Assert.Contains("<h1>", await app.Client.GetStringAsync(page));
+            Assert.Contains($"<h1>{heading}</h1>", await app.Client.GetStringAsync(page));
         }
         finally
         {
