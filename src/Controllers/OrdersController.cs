@@ -42,8 +42,7 @@ public class OrdersController : Controller
             var uploadFileName = Guid.NewGuid() + Path.GetExtension(file.FileName);
             var spreadsheetPath = Path.Combine(hostingEnvironment.ContentRootPath, "files", uploadFileName);
             #region
-            var path = spreadsheetPath;
-            using (FileStream fileStream = System.IO.File.Create(path))
+            using (FileStream fileStream = System.IO.File.Create(spreadsheetPath))
             {
                 file.CopyTo(fileStream);
                 fileStream.Flush();
@@ -85,20 +84,17 @@ public class OrdersController : Controller
             throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
         }
         string par = "?commissionType=HbbOrderHistory";
-        var calc = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
     }
-    private List<OrderHistoryResult> GetOrdersList(string fName)
+    private List<OrderHistoryResult> GetOrdersList(string spreadsheetPath)
     {
         List<OrderHistory> ordersResult = new List<OrderHistory>();
         List<OrderHistoryResult> returnResult = new List<OrderHistoryResult>();
-        string spreadsheetPath = fName;
         #region Read Excel
-
-        var path = spreadsheetPath;
 
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-        using (var stream = System.IO.File.Open(path, FileMode.Open, FileAccess.Read))
+        using (var stream = System.IO.File.Open(spreadsheetPath, FileMode.Open, FileAccess.Read))
         {
             using (var reader = ExcelReaderFactory.CreateReader(stream))
             {
@@ -243,7 +239,7 @@ public class OrdersController : Controller
                         FDN = fdn,
                         PlanCode = planCode,
                         PlanName = planName,
-                        PlanPrice = (double)planPrice,
+                        PlanPrice = planPrice,
                         UserID = userId,
                         AccountID = accountIdValue,
                         DateTime = dateTime.ToString("dd/MM/yyyy"),
@@ -270,10 +266,9 @@ public class OrdersController : Controller
     public async Task<IActionResult> GetFileById()
     {
         var path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "hbbOrderHistory.xlsx");
-        var fileName = path;
-        if (System.IO.File.Exists(fileName))
+        if (System.IO.File.Exists(path))
         {
-            return File(System.IO.File.OpenRead(fileName), "application/octet-stream", Path.GetFileName(fileName));
+            return File(System.IO.File.OpenRead(path), "application/octet-stream", Path.GetFileName(path));
         }
         return NotFound();
     }

@@ -40,8 +40,7 @@ namespace ExcelTest.OT.Controllers
                 var uploadFileName = Guid.NewGuid() + Path.GetExtension(file.FileName);
                 var spreadsheetPath = Path.Combine(hostingEnvironment.ContentRootPath, "files", uploadFileName);
                 #region
-                var path = spreadsheetPath;
-                using (FileStream fileStream = System.IO.File.Create(path))
+                using (FileStream fileStream = System.IO.File.Create(spreadsheetPath))
                 {
                     file.CopyTo(fileStream);
                     fileStream.Flush();
@@ -83,19 +82,17 @@ namespace ExcelTest.OT.Controllers
                 throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
             }
             string par = "?commissionType=PostpaidHistory";
-            var calc = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
+            await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
         }
-        private List<PostpaiedHistoryResult> GetOrdersList(string fName)
+        private List<PostpaiedHistoryResult> GetOrdersList(string spreadsheetPath)
         {
             List<PostpaiedHistory> ordersResult = new List<PostpaiedHistory>();
             List<PostpaiedHistoryResult> returnResult = new List<PostpaiedHistoryResult>();
-            string spreadsheetPath = fName;
             #region Read Excel
 
-            var path = spreadsheetPath;
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-            using (var stream = System.IO.File.Open(path, FileMode.Open, FileAccess.Read))
+            using (var stream = System.IO.File.Open(spreadsheetPath, FileMode.Open, FileAccess.Read))
             {
                 using (var reader = ExcelReaderFactory.CreateReader(stream))
                 {
@@ -258,10 +255,9 @@ namespace ExcelTest.OT.Controllers
         public async Task<IActionResult> GetFileById()
         {
             var path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "postpaiedHistory.xlsx");
-            var fileName = path;
-            if (System.IO.File.Exists(fileName))
+            if (System.IO.File.Exists(path))
             {
-                return File(System.IO.File.OpenRead(fileName), "application/octet-stream", Path.GetFileName(fileName));
+                return File(System.IO.File.OpenRead(path), "application/octet-stream", Path.GetFileName(path));
             }
             return NotFound();
         }
