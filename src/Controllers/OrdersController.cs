@@ -77,14 +77,14 @@ public class OrdersController : Controller
         Dictionary<string, string> headerParams = new Dictionary<string, string>();
         var apiKey = Environment.GetEnvironmentVariable("ApiKey");
         headerParams.Add("api-key", apiKey);
-        var extendedServeceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
+        var extendedServiceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
 
-        if (string.IsNullOrEmpty(extendedServeceUrl))
+        if (string.IsNullOrEmpty(extendedServiceUrl))
         {
             throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
         }
-        string par = "?commissionType=HbbOrderHistory";
-        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
+        string parameters = "?commissionType=HbbOrderHistory";
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServiceUrl, calculationEndPoint, "", parameters, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
     }
     private List<OrderHistoryResult> GetOrdersList(string spreadsheetPath)
     {
@@ -105,7 +105,7 @@ public class OrdersController : Controller
                 int planCodeIndex = -1;
                 int planPriceIndex = -1;
                 int dateTimeIndex = -1;
-                int accountId = -1;
+                int accountIdIndex = -1;
                 int billAccountNoIndex = -1;
 
                 reader.Read();
@@ -137,7 +137,7 @@ public class OrdersController : Controller
                             dateTimeIndex = i;
                             break;
                         case _accountIdColName:
-                            accountId = i;
+                            accountIdIndex = i;
                             break;
                         case _billAccountNoColName:
                             billAccountNoIndex = i;
@@ -175,7 +175,7 @@ public class OrdersController : Controller
                 {
                     errorMsgList.Add("DateTime column is not found");
                 }
-                if (accountId < 0)
+                if (accountIdIndex < 0)
                 {
                     errorMsgList.Add("AccountID column is not found");
                 }
@@ -207,7 +207,7 @@ public class OrdersController : Controller
                     if (string.IsNullOrEmpty(fdn))
                         errorMsgList.Add("FDN field should have value");
 
-                    var accountIdValue = reader.GetValue(accountId)?.ToString();
+                    var accountIdValue = reader.GetValue(accountIdIndex)?.ToString();
                     if (string.IsNullOrEmpty(accountIdValue))
                         errorMsgList.Add("AccountID field should have value");
 

@@ -20,7 +20,7 @@ namespace ExcelTest.OT.Controllers
         private const string _userIdColName = "UserID";
         private const string _planNameColName = "PlanName";
         private const string _planCodeColName = "PlanCode";
-        private const string _PlanPriceColName = "PlanPrice";
+        private const string _planPriceColName = "PlanPrice";
         private const string _dateTimeColName = "DateTime";
 
         [HttpGet]
@@ -75,14 +75,14 @@ namespace ExcelTest.OT.Controllers
             Dictionary<string, string> headerParams = new Dictionary<string, string>();
             var apiKey = Environment.GetEnvironmentVariable("ApiKey");
             headerParams.Add("api-key", apiKey);
-            var extendedServeceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
+            var extendedServiceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
 
-            if (string.IsNullOrEmpty(extendedServeceUrl))
+            if (string.IsNullOrEmpty(extendedServiceUrl))
             {
                 throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
             }
-            string par = "?commissionType=PostpaidHistory";
-            await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
+            string parameters = "?commissionType=PostpaidHistory";
+            await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServiceUrl, calculationEndPoint, "", parameters, orderHistoryObj, RESTAPIWrapper.RESTType.POST, headerParams, "Basic");
         }
         private List<PostpaiedHistoryResult> GetOrdersList(string spreadsheetPath)
         {
@@ -98,8 +98,8 @@ namespace ExcelTest.OT.Controllers
                 {
                     int orderIdIndex = -1;
                     int msisdnIndex = -1;
-                    int accountId = -1;
-                    int userId = -1;
+                    int accountIdIndex = -1;
+                    int userIdIndex = -1;
                     int planNameIndex = -1;
                     int planCodeIndex = -1;
                     int planPriceIndex = -1;
@@ -119,10 +119,10 @@ namespace ExcelTest.OT.Controllers
                                 msisdnIndex = i;
                                 break;
                             case _accountIdColName:
-                                accountId = i;
+                                accountIdIndex = i;
                                 break;
                             case _userIdColName:
-                                userId = i;
+                                userIdIndex = i;
                                 break;
                             case _planNameColName:
                                 planNameIndex = i;
@@ -130,7 +130,7 @@ namespace ExcelTest.OT.Controllers
                             case _planCodeColName:
                                 planCodeIndex = i;
                                 break;
-                            case _PlanPriceColName:
+                            case _planPriceColName:
                                 planPriceIndex = i;
                                 break;
                             case _dateTimeColName:
@@ -150,11 +150,11 @@ namespace ExcelTest.OT.Controllers
                     {
                         errorMsgList.Add("Msisdn column is not found");
                     }
-                    if (accountId < 0)
+                    if (accountIdIndex < 0)
                     {
                         errorMsgList.Add("AccountID column is not found");
                     }
-                    if (userId < 0)
+                    if (userIdIndex < 0)
                     {
                         errorMsgList.Add("UserID column is not found");
                     }
@@ -200,7 +200,7 @@ namespace ExcelTest.OT.Controllers
                         {
                             errorMsgList.Add("Msisdn field should be number");
                         }
-                        var accountIdValue = reader.GetValue(accountId)?.ToString();
+                        var accountIdValue = reader.GetValue(accountIdIndex)?.ToString();
                         if (string.IsNullOrEmpty(accountIdValue))
                             errorMsgList.Add("AccountID field should have value");
 
@@ -216,7 +216,7 @@ namespace ExcelTest.OT.Controllers
                         {
                             errorMsgList.Add("PlanPrice field should have value");
                         }
-                        var userIdValue = reader.GetValue(userId)?.ToString();
+                        var userIdValue = reader.GetValue(userIdIndex)?.ToString();
                         if (string.IsNullOrEmpty(userIdValue))
                             errorMsgList.Add("UserID field should have value");
 
