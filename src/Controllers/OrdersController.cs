@@ -249,10 +249,7 @@ public class OrdersController : Controller
                     orderHistoryResult.Messages = string.Join(" , ", errorMsgList);
 
                     returnResult.Add(orderHistoryResult);
-                    if(errorMsgList.Count > 0)
-                    {
-                    }
-                    else
+                    if (errorMsgList.Count == 0)
                         ordersResult.Add(order);
                 }
             }

@@ -238,10 +238,7 @@ namespace ExcelTest.OT.Controllers
                         orderHistoryResult.PostpaiedHistory = order;
                         orderHistoryResult.Messages = string.Join(" , ", errorMsgList);
                         returnResult.Add(orderHistoryResult);
-                        if (errorMsgList.Count > 0)
-                        {
-                        }
-                        else
+                        if (errorMsgList.Count == 0)
                             ordersResult.Add(order);
                     }
                 }
